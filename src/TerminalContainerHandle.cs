@@ -1,0 +1,37 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace NationalInstruments.InstrumentFramework.MICapabilities.Common.Internal
+{
+    /// <summary>
+    /// Owns a native terminal container. Release passes the raw pointer to
+    /// TerminalContainer_destroy, so the container must not be used after disposal.
+    /// </summary>
+    internal class TerminalContainerHandle : SafeHandle
+    {
+        internal TerminalContainerHandle(IntPtr handle) : base(handle, true)
+        {
+        }
+
+        /// <summary>
+        /// This parameterless constructor lets the marshaller build the handle when a native call
+        /// returns one.
+        /// </summary>
+        private TerminalContainerHandle()
+            : this(IntPtr.Zero)
+        {
+        }
+
+        public override bool IsInvalid
+        {
+            get { return handle == IntPtr.Zero; }
+        }
+
+        protected override bool ReleaseHandle()
+        {
+            NIMXLCMethods.TerminalContainer_destroy(handle);
+            handle = IntPtr.Zero;
+            return true;
+        }
+    }
+}
