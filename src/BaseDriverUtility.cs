@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using NationalInstruments.InstrumentFramework.Debug;
+using NationalInstruments.InstrumentFramework.Plugin;
 
 namespace NationalInstruments.InstrumentFramework.MICapabilities.Common.Internal
 {

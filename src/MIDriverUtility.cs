@@ -18,7 +18,7 @@ namespace NationalInstruments.InstrumentFramework.MICapabilities.Common.Internal
 
         public MIDriverUtility(SessionInformationUtility.GetSessionInfoDelegate getSessionInfoDelegate,
             string unlocalizedInstrumentName, SessionInformationUtility.QueryDriverForCxpChannelsDelegate? queryDriverForCxpChannelsDelegate = null)
-            : base(unlocalizedInstrumentName, new DeviceTerminalsInformation.TerminalsInformation())
+            : base(unlocalizedInstrumentName, new TerminalsInformation())
         {
             // Probing with null arguments decides up front whether the driver entry point can be
             // called; if the probe throws a catchable exception the delegate is dropped and later
