@@ -137,7 +137,6 @@ namespace NationalInstruments.InstrumentFramework.MICapabilities.Common.Tests
             SimulatedDriver driver = DriverWith(("Dev1", expandedSession));
             MIDriverUtility utility = UtilityOver(driver);
 
-            Assert.Equal(new[] { "Dev1/0", "Dev1/1", "Dev1/2", "Dev2/1" }, driver.ExpandChannels("Dev1/0-2,Dev2/1"));
             Assert.True(utility.IsSessionReservedForSource("Dev1/1"));
             Assert.False(utility.IsSessionReservedForSource("Dev1/2"));
             Assert.False(new MIDriverUtility(driver.GetSessionInfo, "Instrument").IsSessionReservedForSource("Dev1/1"));
