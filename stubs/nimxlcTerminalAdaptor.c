@@ -110,16 +110,24 @@ static char* read_terminals_file(NIError_Status* status, size_t* length)
     return contents;
 }
 
-/* FNV-1a over the file's bytes. */
-static uint32_t hash_contents(const char* contents, size_t length)
+/* FNV-1a over the file's bytes; false, with the status set, when the file can't be read. */
+static bool current_change_number(NIError_Status* status, uint32_t* systemChangeNumber)
 {
+    size_t length = 0;
+    char* contents = read_terminals_file(status, &length);
+    if (contents == NULL)
+    {
+        return false;
+    }
     uint32_t hash = 2166136261u;
     for (size_t index = 0; index < length; index++)
     {
         hash ^= (unsigned char)contents[index];
         hash *= 16777619u;
     }
-    return hash;
+    free(contents);
+    *systemChangeNumber = hash;
+    return true;
 }
 
 static char* copy_string(const char* text)
@@ -290,29 +298,16 @@ void nimxlc_ta_nimxlc_refreshTerminalCache(void* session, NIError_Status* status
 bool nimxlc_ta_nimxlc_hasTerminalInformationChanged(void* session, uint32_t systemChangeNumber, NIError_Status* status)
 {
     (void)session;
-    size_t length = 0;
-    char* contents = read_terminals_file(status, &length);
-    if (contents == NULL)
-    {
-        return false;
-    }
-    bool changed = hash_contents(contents, length) != systemChangeNumber;
-    free(contents);
-    return changed;
+    uint32_t current = 0;
+    return current_change_number(status, &current) && current != systemChangeNumber;
 }
 
 uint32_t nimxlc_ta_nimxlc_getSystemChangeNumber(void* session, NIError_Status* status)
 {
     (void)session;
-    size_t length = 0;
-    char* contents = read_terminals_file(status, &length);
-    if (contents == NULL)
-    {
-        return 0;
-    }
-    uint32_t systemChangeNumber = hash_contents(contents, length);
-    free(contents);
-    return systemChangeNumber;
+    uint32_t current = 0;
+    current_change_number(status, &current);
+    return current;
 }
 
 /* The container is a copy of the cache, so a later refresh does not change it. */
