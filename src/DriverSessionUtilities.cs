@@ -163,21 +163,21 @@ namespace NationalInstruments.InstrumentFramework.MICapabilities.Common.Internal
         }
 
         /// <summary>
-        /// Keys are source names only, so if one source has sessions on two servers, Add throws on
-        /// the duplicate name.
+        /// Keys pair the server with the source name, so one source with sessions on two servers
+        /// gives an entry for each.
         /// </summary>
-        public IReadOnlyDictionary<string, TDriverSessionType> GetDictionaryForSessionType(SessionType sessionType)
+        public IReadOnlyDictionary<(GrpcDeviceServerIdentifier DeviceServerIdentifier, string SourceName), TDriverSessionType> GetDictionaryForSessionType(SessionType sessionType)
         {
             lock (_collectionAccessLock)
             {
-                var returnCollection = new Dictionary<string, TDriverSessionType>();
+                var returnCollection = new Dictionary<(GrpcDeviceServerIdentifier DeviceServerIdentifier, string SourceName), TDriverSessionType>();
 
                 foreach (var sessionsForSource in _sessionsForSourceName)
                 {
                     if (ContainsSession(sessionsForSource.Key.SourceName, sessionType, sessionsForSource.Key.DeviceServerIdentifier))
                     {
                         TDriverSessionType retrievedSession = GetSession(sessionsForSource.Key.SourceName, sessionType, sessionsForSource.Key.DeviceServerIdentifier);
-                        returnCollection.Add(sessionsForSource.Key.SourceName, retrievedSession);
+                        returnCollection.Add(sessionsForSource.Key, retrievedSession);
                     }
                 }
 

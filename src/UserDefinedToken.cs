@@ -54,13 +54,11 @@ namespace NationalInstruments.InstrumentFramework.MICapabilities.Common.Internal
 
         private int Encode()
         {
-            var encodedFormat = Format;
-            // Undefined (-1) shifted here sets every bit from 3 upward, which overwrites the
-            // identifier bits in the result.
-            var encodedSessionPriority = ((int)SessionPriority << SessionPriorityFieldOffset);
-            // Inputs are not masked, so an identifier above 63 or a format above 7 spills into
-            // higher fields and will not decode back to the same value.
-            var encodedSessionidentifier = (SessionIdentifier << SessionIdentifierFieldOffset);
+            // Each field is masked to its width before shifting, so no value spills into a
+            // neighbouring field; Undefined (-1) packs as 3.
+            var encodedFormat = Format & FormatFieldMask;
+            var encodedSessionPriority = (((int)SessionPriority & SessionPriorityFieldMask) << SessionPriorityFieldOffset);
+            var encodedSessionidentifier = ((SessionIdentifier & SessionIdentifierFieldMask) << SessionIdentifierFieldOffset);
 
             return encodedFormat | encodedSessionPriority | encodedSessionidentifier;
         }

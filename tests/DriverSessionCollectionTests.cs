@@ -1,3 +1,4 @@
+using System.Linq;
 using NationalInstruments.InstrumentFramework.MICapabilities.Common.Internal;
 using Xunit;
 
@@ -30,6 +31,7 @@ namespace NationalInstruments.InstrumentFramework.MICapabilities.Common.Tests
 
             Assert.Equal("local", sessions[GrpcDeviceServerIdentifier.Default, "Dev1/0", SessionType.HighSpeed]);
             Assert.Equal("remote", sessions[remote, "Dev1/0", SessionType.HighSpeed]);
+            Assert.Equal(new[] { "local", "remote" }, sessions.GetDictionaryForSessionType(SessionType.HighSpeed).Values);
             sessions.Clear("Dev1/0", GrpcDeviceServerIdentifier.Default);
             Assert.Null(sessions["Dev1/0"]);
             Assert.True(sessions.ContainsSession("Dev1/0", SessionType.HighSpeed, remote));
@@ -45,7 +47,7 @@ namespace NationalInstruments.InstrumentFramework.MICapabilities.Common.Tests
 
             Assert.Equal("first", sessions["Dev1/0", SessionType.HighSpeed]);
             Assert.True(sessions.Any(SessionType.HighSpeed));
-            Assert.Equal(new[] { "Dev1/0", "Dev2/0" }, sessions.GetDictionaryForSessionType(SessionType.StandardCompilance).Keys);
+            Assert.Equal(new[] { "Dev1/0", "Dev2/0" }, sessions.GetDictionaryForSessionType(SessionType.StandardCompilance).Keys.Select(key => key.SourceName));
 
             sessions.RemoveSession("Dev1/0", SessionType.HighSpeed);
             Assert.False(sessions.Any(SessionType.HighSpeed));

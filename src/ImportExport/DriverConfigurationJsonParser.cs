@@ -94,8 +94,8 @@ namespace NationalInstruments.InstrumentFramework.MICapabilities.Common.Internal
         {
             try
             {
-                // A token that cannot convert to T raises InvalidCastException, which is rethrown
-                // below as JsonReaderException with the location.
+                // A token that cannot convert to T raises InvalidCastException, FormatException or
+                // OverflowException, which is rethrown below as JsonReaderException with the location.
                 var value = jsonValue.Value<T>();
                 // A JSON null is rejected for every T, so callers never get null from a present
                 // key.
@@ -105,7 +105,7 @@ namespace NationalInstruments.InstrumentFramework.MICapabilities.Common.Internal
                 }
                 return value;
             }
-            catch (InvalidCastException invalidCastEx)
+            catch (Exception invalidCastEx) when (invalidCastEx is InvalidCastException || invalidCastEx is FormatException || invalidCastEx is OverflowException)
             {
                 throw new JsonReaderException($@"Unexpected data type for value ""{jsonValue}"" at {GetLocation(jsonValue)}", invalidCastEx);
             }
