@@ -5,9 +5,8 @@ namespace NationalInstruments.InstrumentFramework.MICapabilities.Common.Internal
         public SessionPriority SessionPriorityForUserDefinedToken => SessionPriority.HighPriority;
 
         /// <summary>
-        /// The option-string priority sits one above the low-priority value of -10001, which is the
-        /// value SessionInformation names SfpSessionPriority.
+        /// The option-string priority sits one above the low-priority value, SfpSessionPriority.
         /// </summary>
-        public int SessionPriorityForOptionString => -10000;
+        public int SessionPriorityForOptionString => SessionInformation.HigherSessionPriorityThanSfp;
     }
 }

@@ -5,9 +5,8 @@ namespace NationalInstruments.InstrumentFramework.MICapabilities.Common.Internal
         public SessionPriority SessionPriorityForUserDefinedToken => SessionPriority.LowPriority;
 
         /// <summary>
-        /// Equal to SessionInformation.SfpSessionPriority, so a session created this way is never
-        /// counted as higher priority than SFP.
+        /// A session created this way is never counted as higher priority than SFP.
         /// </summary>
-        public int SessionPriorityForOptionString => -10001;
+        public int SessionPriorityForOptionString => SessionInformation.SfpSessionPriority;
     }
 }
