@@ -43,7 +43,6 @@ namespace NationalInstruments.InstrumentFramework.MICapabilities.Common.Internal
 
         public void RemoveSession(SessionType sessionType)
         {
-            _ = _sessionForSessionType.ContainsKey(sessionType);
             _ = _sessionForSessionType.Remove(sessionType);
         }
 

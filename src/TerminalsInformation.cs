@@ -15,8 +15,7 @@ namespace NationalInstruments.InstrumentFramework.MICapabilities.Common.Internal
             {
                 session.CreateSession();
                 session.RefreshTerminalCache();
-                var result = session.GetTerminalCache().SelectMany(terminal => terminal.PublicTerminals).Select(terminal => terminal.FullyQualifiedName).ToList();
-                return result;
+                return session.GetTerminalCache().SelectMany(terminal => terminal.PublicTerminals).Select(terminal => terminal.FullyQualifiedName).ToList();
             }
         }
 
